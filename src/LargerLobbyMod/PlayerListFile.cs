@@ -38,9 +38,9 @@ namespace LargerLobbyMod
                     foreach (string raw in File.ReadAllLines(path))
                     {
                         string line = raw.Trim();
-                        // Only the untrimmed line is tested for "#", so an indented "#" line is
-                        // read as an entry.
-                        if (line.Length == 0 || raw.StartsWith("#"))
+                        // The trimmed line is tested for "#", so an indented "#" line is a comment
+                        // too.
+                        if (line.Length == 0 || line.StartsWith("#"))
                             continue;
                         int split = line.IndexOf('|');
                         // A line without "|" uses the whole text as both key and name.

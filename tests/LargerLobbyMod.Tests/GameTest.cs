@@ -9,6 +9,7 @@ using Example;
 using HarmonyLib;
 using HawkNetworking;
 using LargerLobbyMod;
+using Rewired;
 using UnityEngine;
 using Xunit;
 
@@ -61,6 +62,8 @@ namespace LargerLobbyMod.Tests
             if (config.Length > 0) File.WriteAllLines(ConfigFile, config);
             new Harmony("tests").UnpatchAll(Plugin.PluginGuid);
             Engine.Reset();
+            NotificationManager.PromptShowTime = 3.5f;
+            ReInput.controllers.Keyboard.enabled = ReInput.controllers.Mouse.enabled = true;
             foreach (var (field, value) in initial)
             {
                 var now = field.GetValue(null);
@@ -77,6 +80,10 @@ namespace LargerLobbyMod.Tests
         }
 
         protected string Output => output.ToString();
+
+        protected int Count(string pattern) => System.Text.RegularExpressions.Regex.Matches(Output, pattern).Count;
+
+        protected static List<HawkConnection> Devices => HawkNetworkManager.DefaultInstance.GetPlayers();
 
         /// <summary>Draws a frame and gives what it showed.</summary>
         protected string Screen()
