@@ -24,7 +24,7 @@ namespace Example
   leave NAME                               that player's device disconnects
   walk NAME|me X Y Z                       that character is now there
   key KEY | click TEXT [| ROW] | type N TEXT   input for the next frame
-  wait SECONDS | show                      run frames | print the screen and banner
+  wait SECONDS | show                      run frames | print the screen, banner and players
   kicked CODE | failed MESSAGE CODE        this machine, as a client, is kicked or can't join";
 
         readonly EOSNetworkManager eos;
@@ -107,6 +107,9 @@ namespace Example
                     Engine.RunFrame(0.1f);
                     foreach (var shown in Engine.ScreenLines) Console.WriteLine("| " + shown);
                     Console.WriteLine("Banner: " + (notifications.Current ?? "(none)"));
+                    foreach (var device in manager?.GetPlayers() ?? new System.Collections.Generic.List<HawkConnection>())
+                        foreach (var controller in GameInstance.Instance.PlayersOn(device))
+                            Console.WriteLine(controller.GetPlayerName() + " stands at " + controller.GetPlayerCharacter()?.GetPlayerPosition());
                     return;
                 case "kicked" when words.Length == 2:
                     WobblyNetworkManager.Instance.OnKicked(int.Parse(words[1]));

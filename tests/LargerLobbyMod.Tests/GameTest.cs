@@ -97,6 +97,9 @@ namespace LargerLobbyMod.Tests
 
         protected static Vector3 Position(string name) => Player(name).GetPlayerCharacter().GetPlayerPosition();
 
+        protected static void Near(Vector3 expected, Vector3 actual) =>
+            Assert.True(Vector3.Distance(expected, actual) < 0.01f, actual + " is not " + expected);
+
         public void Dispose() => Console.SetOut(console);
     }
 }
