@@ -89,10 +89,7 @@ namespace UnityEngine
             new Vector3(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
     }
 
-    public struct Vector2
-    {
-        public float x, y;
-    }
+    public struct Vector2 { }
 
     public struct Rect
     {

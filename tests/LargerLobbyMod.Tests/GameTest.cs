@@ -50,10 +50,10 @@ namespace LargerLobbyMod.Tests
         protected static string ConfigFile => Path.Combine(ConfigDir, Plugin.PluginGuid + ".cfg");
 
         /// <summary>Starts the game with the plug-in, as the example does, after writing any config lines given.</summary>
-        protected ExampleHost Start(params string[] config)
+        protected void Start(params string[] config)
         {
             Reset(config);
-            return Host = new ExampleHost(ConfigDir);
+            Host = new ExampleHost(ConfigDir);
         }
 
         /// <summary>Undoes the last start: patches, engine objects and the plug-in's static fields.</summary>
@@ -92,7 +92,7 @@ namespace LargerLobbyMod.Tests
             return string.Join("\n", Engine.ScreenLines);
         }
 
-        protected static PlayerController Player(string name) => HawkNetworkManager.DefaultInstance.GetPlayers()
+        protected static PlayerController Player(string name) => Devices
             .SelectMany(c => GameInstance.Instance.PlayersOn(c)).First(p => p.GetPlayerName() == name);
 
         protected static Vector3 Position(string name) => Player(name).GetPlayerCharacter().GetPlayerPosition();
@@ -100,6 +100,10 @@ namespace LargerLobbyMod.Tests
         protected static void Near(Vector3 expected, Vector3 actual) =>
             Assert.True(Vector3.Distance(expected, actual) < 0.01f, actual + " is not " + expected);
 
-        public void Dispose() => Console.SetOut(console);
+        public void Dispose()
+        {
+            Console.SetOut(console);
+            Directory.Delete(ConfigDir, true);
+        }
     }
 }
