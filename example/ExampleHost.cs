@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using BepInEx;
@@ -107,9 +108,8 @@ namespace Example
                     Engine.RunFrame(0.1f);
                     foreach (var shown in Engine.ScreenLines) Console.WriteLine("| " + shown);
                     Console.WriteLine("Banner: " + (notifications.Current ?? "(none)"));
-                    foreach (var device in manager?.GetPlayers() ?? new System.Collections.Generic.List<HawkConnection>())
-                        foreach (var controller in GameInstance.Instance.PlayersOn(device))
-                            Console.WriteLine(controller.GetPlayerName() + " stands at " + controller.GetPlayerCharacter()?.GetPlayerPosition());
+                    foreach (var (_, controller) in Players())
+                        Console.WriteLine(controller.GetPlayerName() + " stands at " + controller.GetPlayerCharacter()?.GetPlayerPosition());
                     return;
                 case "kicked" when words.Length == 2:
                     WobblyNetworkManager.Instance.OnKicked(int.Parse(words[1]));
@@ -127,14 +127,17 @@ namespace Example
         PlayerController NewPlayer(string name, string userId, CrossPlayPlatform platform) =>
             new PlayerController(name, userId, platform) { playerCharacterPrefab = prefab };
 
+        /// <summary>Every player in the session, with their device.</summary>
+        static IEnumerable<(HawkConnection Connection, PlayerController Controller)> Players() =>
+            (HawkNetworkManager.DefaultInstance?.GetPlayers().ToArray() ?? new HawkConnection[0])
+                .SelectMany(connection => GameInstance.Instance.PlayersOn(connection).Select(controller => (connection, controller)));
+
         /// <summary>The player with that name ('me' for the host) and their device.</summary>
         static (HawkConnection Connection, PlayerController Controller) Find(string name)
         {
-            var manager = HawkNetworkManager.DefaultInstance;
-            foreach (var connection in manager?.GetPlayers().ToArray() ?? new HawkConnection[0])
-                foreach (var controller in GameInstance.Instance.PlayersOn(connection))
-                    if (name == "me" ? connection.Me : string.Equals(controller.GetPlayerName(), name, StringComparison.OrdinalIgnoreCase))
-                        return (connection, controller);
+            foreach (var player in Players())
+                if (name == "me" ? player.Connection.Me : string.Equals(player.Controller.GetPlayerName(), name, StringComparison.OrdinalIgnoreCase))
+                    return player;
             throw new ArgumentException("Nobody called '" + name + "' is in the session.");
         }
 
