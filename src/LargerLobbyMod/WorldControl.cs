@@ -113,9 +113,9 @@ internal static class WorldControl
     internal static void Tick()
     {
         var net = HawkNetworkManager.DefaultInstance;
-        // Nothing is applied on clients or while World Control is off, and nothing saved is given
-        // back then either.
-        if (net == null || !net.IsServer() || !Plugin.WorldEnabled.Value) return;
+        // Nothing is applied on clients. While World Control is off, the time and the weather count
+        // as Normal, so what was saved is given back.
+        if (net == null || !net.IsServer()) return;
 
         ApplyTime();
         ApplyWeather();
@@ -137,7 +137,7 @@ internal static class WorldControl
         var clock = Clock();
         if (clock == null) return;
 
-        string mode = Plugin.WorldTimeMode.Value;
+        string mode = Plugin.WorldEnabled.Value ? Plugin.WorldTimeMode.Value : Normal;
 
         if (mode != Day && mode != Night)
         {
@@ -202,7 +202,7 @@ internal static class WorldControl
 
         // Weather is chosen by its name rather than by how it is spelled, so the
         // two spellings the game gives "Thunder and Lightning" are the same choice.
-        string wanted = FixSpelling(Plugin.WorldWeather.Value);
+        string wanted = Plugin.WorldEnabled.Value ? FixSpelling(Plugin.WorldWeather.Value) : Normal;
 
         // An empty choice counts as Normal.
         if (string.IsNullOrEmpty(wanted) || wanted == Normal)

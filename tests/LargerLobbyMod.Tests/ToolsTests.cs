@@ -158,6 +158,12 @@ namespace LargerLobbyMod.Tests
             clock.SetSpeed(0f);
             Run("click Always day", "click Normal cycle");
             Assert.Equal(1f, clock.GetSpeed());
+
+            Run("click Always night", "click Snow");
+            Plugin.WorldEnabled.Value = false;
+            Run("wait 1");
+            Assert.Equal(1f, clock.GetSpeed());
+            Assert.True(WeatherSystem.Instance.bAuto);
         }
 
         [Fact]
