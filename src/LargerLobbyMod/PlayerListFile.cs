@@ -19,6 +19,7 @@ namespace LargerLobbyMod
         private readonly string path;
         private readonly string header;
         private List<Entry> entries;
+        private bool readFailed;    // a list that couldn't be read is never saved over the file
 
         internal PlayerListFile(string fileName, string header)
         {
@@ -53,6 +54,7 @@ namespace LargerLobbyMod
             catch (Exception ex)
             {
                 Plugin.Logger.LogError("Couldn't read " + Path.GetFileName(path) + ": " + ex.Message);
+                readFailed = true;
             }
             return entries;
         }
@@ -80,6 +82,11 @@ namespace LargerLobbyMod
 
         private void Save()
         {
+            if (readFailed)
+            {
+                Plugin.Logger.LogError("Not saving " + Path.GetFileName(path) + ": it couldn't be read, so it is left as it is");
+                return;
+            }
             try
             {
                 // The header is written first. On the next load it is skipped as a comment,

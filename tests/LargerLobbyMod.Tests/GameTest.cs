@@ -70,7 +70,9 @@ namespace LargerLobbyMod.Tests
                 if (!field.IsInitOnly) field.SetValue(null, value);
                 else if (now is IList list) list.Clear();
                 else if (now is IDictionary map) map.Clear();
-                else if (now is PlayerListFile file) typeof(PlayerListFile).GetField("entries", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(file, null);
+                else if (now is PlayerListFile file)
+                    foreach (var state in typeof(PlayerListFile).GetFields(BindingFlags.Instance | BindingFlags.NonPublic))
+                        if (!state.IsInitOnly) state.SetValue(file, null);
             }
         }
 

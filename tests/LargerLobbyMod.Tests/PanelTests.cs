@@ -91,6 +91,13 @@ namespace LargerLobbyMod.Tests
             Run("click Unban", "click Unban", "join Bob STEAM Steam 76561190000000001 0123456789abcdef0123456789abcdef", "wait 2");
             Assert.DoesNotContain("Bob", File.ReadAllText(BanFile));
             Assert.Equal(2, Devices.Count);
+
+            Start();
+            File.WriteAllLines(BanFile, new[] { "# bans", "76561190000000009|Eve" });
+            using (File.Open(BanFile, FileMode.Open, FileAccess.Read, FileShare.None))
+                Run("host 8", "join Bob STEAM Steam 76561190000000001");
+            Run("key F8", "click Ban | Bob");
+            Assert.Equal(new[] { "# bans", "76561190000000009|Eve" }, File.ReadAllLines(BanFile));
         }
 
         [Fact]
