@@ -113,8 +113,8 @@ namespace LargerLobbyMod
             {
                 if (person.Controller == null || !IsJailed(person))
                     continue;
-                // Each jailed player gets their own little spot, so being snapped back onto another player doesn't happen
-                Vector3 place = spot + Quaternion.Euler(0, n * 60f, 0) * Vector3.forward * (n == 0 ? 0f : 1.2f);
+                // Each jailed player gets their own little spot, six to a ring and each ring 1.2 further out, so being snapped back onto another player doesn't happen
+                Vector3 place = spot + Quaternion.Euler(0, n * 60f, 0) * Vector3.forward * (n == 0 ? 0f : 1.2f * ((n - 1) / 6 + 1));
                 // The counter advances before the skips below, so each player's offset depends
                 // only on list order, not on who is currently out of bounds.
                 n++;
