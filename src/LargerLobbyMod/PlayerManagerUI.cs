@@ -288,18 +288,18 @@ namespace LargerLobbyMod
                 {
                     for (int j = 0; j < MaxLocalPlayersPerDevice; j++)
                     {
-                        PlayerController l = null;
+                        PlayerController controller = null;
                         // A failing lookup for one local slot is treated as an empty slot, so the
                         // other slots and devices still get listed.
-                        try { l = game.GetPlayerController(conn, j); }
+                        try { controller = game.GetPlayerController(conn, j); }
                         catch { }
-                        if (l == null) continue;
+                        if (controller == null) continue;
                         row.People.Add(new PersonRow
                         {
-                            Name = l.GetPlayerName(),
-                            UserId = l.PlatformUserId,
-                            Platform = l.GetCrossPlayPlatform(),
-                            Controller = l,
+                            Name = controller.GetPlayerName(),
+                            UserId = controller.PlatformUserId,
+                            Platform = controller.GetCrossPlayPlatform(),
+                            Controller = controller,
                             Local = j,
                             EosId = row.EosId,
                             DevicePlatform = row.Platform
@@ -522,7 +522,6 @@ namespace LargerLobbyMod
                 return;
             }
 
-            int visibleDevices = 0;
             int totalPeople = 0;
             foreach (var r in rows)
             {
@@ -622,20 +621,20 @@ namespace LargerLobbyMod
             float lobbyHeight = bannedAll.Length > 0 ? available * 0.6f : available;
             float bannedHeight = available - lobbyHeight;
 
-            visibleDevices = 0;
-            foreach (var r in visible) visibleDevices += Math.Max(1, r.People.Count);
-            GUILayout.Label("In your world (" + visibleDevices + (visibleDevices != totalPeople ? " of " + totalPeople : "") + " players)", NoOptions);
+            int visiblePeople = 0;
+            foreach (var r in visible) visiblePeople += Math.Max(1, r.People.Count);
+            GUILayout.Label("In your world (" + visiblePeople + (visiblePeople != totalPeople ? " of " + totalPeople : "") + " players)", NoOptions);
             scroll = GUILayout.BeginScrollView(scroll, Height(lobbyHeight));
             foreach (var row in visible)
             {
                 // A device with zero or one person is drawn on one line. Otherwise each person
                 // gets an indented line under the device.
-                bool device = row.People.Count <= 1;
+                bool oneLine = row.People.Count <= 1;
                 var single = row.People.Count == 1 ? row.People[0] : null;
 
                 GUILayout.BeginHorizontal(NoOptions);
                 var who = single != null ? single.Name : row.Name;
-                var more = device ? "" : "   " + row.People.Count + " players";
+                var more = oneLine ? "" : "   " + row.People.Count + " players";
                 var p = row.People.Count > 0 ? (CrossPlayPlatform?)row.People[0].Platform : null;
                 GUILayout.Label((row.IsHost ? "[You] " : "") + who + "   (" + PlatformName(row.Platform, p) + ")" + more, NoOptions);
                 GUILayout.FlexibleSpace();
@@ -656,7 +655,7 @@ namespace LargerLobbyMod
                 }
                 GUILayout.EndHorizontal();
 
-                if (!device)
+                if (!oneLine)
                 {
                     foreach (var person in row.People)
                     {
