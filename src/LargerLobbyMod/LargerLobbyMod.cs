@@ -80,9 +80,9 @@ namespace LargerLobbyMod
                 "How far (metres) a jailed player can move from the jail before being pulled back.");
             WorldEnabled = Config.Bind("World", "Enabled", true,
                 "Adds a World tab to control the time of day and the weather while you host.");
-            WorldTimeMode = Config.Bind("World", "TimeMode", "Normal",
+            WorldTimeMode = Config.Bind("World", "TimeMode", WorldControl.Normal,
                 "Normal (day and night cycle as usual), Day (always midday) or Night (always midnight).");
-            WorldWeather = Config.Bind("World", "Weather", "Normal",
+            WorldWeather = Config.Bind("World", "Weather", WorldControl.Normal,
                 "Normal (weather changes as usual) or the name of a weather type to keep (pick it on the World tab).");
             PlayerManagerProfileButton = Config.Bind("PlayerManager", "ProfileButton", true,
                 "Show the Profile button. It opens the player's Xbox or Steam profile page in your web browser.");

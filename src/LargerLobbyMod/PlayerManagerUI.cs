@@ -834,9 +834,9 @@ namespace LargerLobbyMod
             string mode = Plugin.WorldTimeMode.Value;
             GUILayout.Label("Time of day", NoOptions);
             GUILayout.BeginHorizontal(NoOptions);
-            if (GUILayout.Button(Mark("Normal cycle", mode != "Day" && mode != "Night"), Width(140))) WorldControl.SetTimeMode("Normal");
-            if (GUILayout.Button(Mark("Always day", mode == "Day"), Width(140))) WorldControl.SetTimeMode("Day");
-            if (GUILayout.Button(Mark("Always night", mode == "Night"), Width(140))) WorldControl.SetTimeMode("Night");
+            if (GUILayout.Button(Mark("Normal cycle", mode != WorldControl.Day && mode != WorldControl.Night), Width(140))) WorldControl.SetTimeMode(WorldControl.Normal);
+            if (GUILayout.Button(Mark("Always day", mode == WorldControl.Day), Width(140))) WorldControl.SetTimeMode(WorldControl.Day);
+            if (GUILayout.Button(Mark("Always night", mode == WorldControl.Night), Width(140))) WorldControl.SetTimeMode(WorldControl.Night);
             GUILayout.EndHorizontal();
 
             GUILayout.Space(10);
@@ -845,7 +845,7 @@ namespace LargerLobbyMod
             GUILayout.Label("Weather", NoOptions);
             worldScroll = GUILayout.BeginScrollView(worldScroll, Height(listHeight - 120));
             GUILayout.BeginHorizontal(NoOptions);
-            if (GUILayout.Button(Mark("Normal cycle", string.IsNullOrEmpty(selected) || selected == "Normal"), Width(180))) WorldControl.SetWeather("Normal");
+            if (GUILayout.Button(Mark("Normal cycle", string.IsNullOrEmpty(selected) || selected == WorldControl.Normal), Width(180))) WorldControl.SetWeather(WorldControl.Normal);
             int inLine = 1;
             // Skips repeated names; three buttons per line.
             var drawn = new HashSet<string>();
