@@ -128,7 +128,7 @@ namespace LargerLobbyMod
                 // HostForceDisconnectLog, so that hook is applied only if a user writes its name
                 // in.
                 foreach (var hook in hooks)
-                    if (enabled.Contains(hook.Name.Trim()))
+                    if (enabled.Contains(hook.Name))
                         TryPatch(harmony, hook);
             }
 
@@ -208,9 +208,7 @@ namespace LargerLobbyMod
 
         internal static string Describe(Il2CppSystem.Object obj)
         {
-            // The cast to object checks the reference itself rather than any Unity-style equality
-            // override.
-            if ((object)obj == null)
+            if (obj == null)
                 return "null";
             // Falls back to "unknown" when the IL2CPP type can't be read.
             try { return obj.GetIl2CppType().FullName; }
@@ -394,7 +392,7 @@ namespace LargerLobbyMod
         [HarmonyPrefix]
         private static void Prefix()
         {
-            try { Plugin.Logger.LogWarning($"[Drop] A joining player FAILED authentication. " + Net.State()); }
+            try { Plugin.Logger.LogWarning("[Drop] A joining player FAILED authentication. " + Net.State()); }
             catch (Exception e) { Plugin.Logger.LogError(e); }
         }
     }
@@ -405,7 +403,7 @@ namespace LargerLobbyMod
         [HarmonyPrefix]
         private static void Prefix()
         {
-            try { Plugin.Logger.LogInfo($"[Join] A joining player passed authentication. " + Net.State()); }
+            try { Plugin.Logger.LogInfo("[Join] A joining player passed authentication. " + Net.State()); }
             catch (Exception e) { Plugin.Logger.LogError(e); }
         }
     }
@@ -416,7 +414,7 @@ namespace LargerLobbyMod
         [HarmonyPrefix]
         private static void Prefix()
         {
-            try { Plugin.Logger.LogWarning($"[Drop] A joining player was NOT accepted. " + Net.State()); }
+            try { Plugin.Logger.LogWarning("[Drop] A joining player was NOT accepted. " + Net.State()); }
             catch (Exception e) { Plugin.Logger.LogError(e); }
         }
     }
@@ -427,7 +425,7 @@ namespace LargerLobbyMod
         [HarmonyPrefix]
         private static void Prefix()
         {
-            try { Plugin.Logger.LogWarning($"[Drop] Game called KickPlayer. " + Net.State()); }
+            try { Plugin.Logger.LogWarning("[Drop] Game called KickPlayer. " + Net.State()); }
             catch (Exception e) { Plugin.Logger.LogError(e); }
         }
     }
@@ -438,7 +436,7 @@ namespace LargerLobbyMod
         [HarmonyPrefix]
         private static void Prefix()
         {
-            try { Plugin.Logger.LogWarning($"[Drop] Player dropped because the session was not joinable. " + Net.State()); }
+            try { Plugin.Logger.LogWarning("[Drop] Player dropped because the session was not joinable. " + Net.State()); }
             catch (Exception e) { Plugin.Logger.LogError(e); }
         }
     }
@@ -449,7 +447,7 @@ namespace LargerLobbyMod
         [HarmonyPrefix]
         private static void Prefix()
         {
-            try { Plugin.Logger.LogWarning($"[Drop] EOS force-disconnected a player. " + Net.State()); }
+            try { Plugin.Logger.LogWarning("[Drop] EOS force-disconnected a player. " + Net.State()); }
             catch (Exception e) { Plugin.Logger.LogError(e); }
         }
     }
@@ -474,7 +472,7 @@ namespace LargerLobbyMod
                 if (line == last)
                     return;
                 last = line;
-                Plugin.Logger.LogInfo($"[Count] Host publishes to online lobby: " + line + ". " + Net.State());
+                Plugin.Logger.LogInfo("[Count] Host publishes to online lobby: " + line + ". " + Net.State());
             }
             catch (Exception e) { Plugin.Logger.LogError(e); }
         }
@@ -496,7 +494,7 @@ namespace LargerLobbyMod
                 if (line == last)
                     return;
                 last = line;
-                Plugin.Logger.LogInfo($"[Count] Host publishes to Xbox Multiplayer Activity: " + line);
+                Plugin.Logger.LogInfo("[Count] Host publishes to Xbox Multiplayer Activity: " + line);
             }
             catch (Exception e) { Plugin.Logger.LogError(e); }
         }

@@ -808,7 +808,7 @@ namespace LargerLobbyMod
                 }
                 GUILayout.EndHorizontal();
             }
-            foreach (var entry in absent.ToArray())
+            foreach (var entry in absent)
             {
                 GUILayout.BeginHorizontal(NoOptions);
                 GUILayout.Label(entry.Name + "   (not here, still jailed)", NoOptions);

@@ -1,5 +1,5 @@
+using System.Collections.Generic;
 using HawkNetworking;
-using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using UnityEngine;
 
 namespace LargerLobbyMod;
@@ -59,9 +59,9 @@ internal static class WorldControl
     }
 
     /// <summary>The weather names the game has.</summary>
-    internal static System.Collections.Generic.List<string> WeatherNames()
+    internal static List<string> WeatherNames()
     {
-        var names = new System.Collections.Generic.List<string>();
+        var names = new List<string>();
         var weather = Weather();
         if (weather == null) return names;
 
@@ -210,7 +210,7 @@ internal static class WorldControl
             if (savedAuto.HasValue)
             {
                 weather.bAuto = savedAuto.Value;
-                Plugin.Logger.LogInfo($"[World] Weather cycling normally again");
+                Plugin.Logger.LogInfo("[World] Weather cycling normally again");
                 savedAuto = null;
             }
             appliedWeather = null;
