@@ -8,9 +8,9 @@ namespace System.Runtime.CompilerServices
     {
         public readonly int Version;
 
-        public RefSafetyRulesAttribute(int b)
+        public RefSafetyRulesAttribute(int version)
         {
-            Version = b;
+            Version = version;
         }
     }
 }
